@@ -60,7 +60,7 @@ public static class Updater
     static string Ua(string what) => $"ZenneTro/{CurrentVersion()} ({what})";
 
     // ── Авто-проверка ──
-    public static async Task CheckAsync(MainWindow owner, string token)
+    public static async Task CheckAsync(MainWindow owner, string? token)
     {
         // Returns before the try, so a failed WaitAsync(0) never reaches Release; overlapping
         // checks are dropped, not queued.
