@@ -390,6 +390,9 @@ namespace ZenneTro
                     btnUpdate.ToolTip = version == null
                         ? null
                         : "Обновление " + version + " скачано. Поставится само при выходе из приложения или при следующем запуске. Нажмите, чтобы установить сейчас.";
+                    // The tray balloon tells of a ready update too.
+                    if (version != null)
+                        _tray?.Notify("Личный кабинет — обновление", "Обновление " + version + " скачано. Поставится само при выходе из приложения или при следующем запуске.");
                 });
             }
             catch { }
