@@ -180,6 +180,9 @@ public static class Updater
                 var localSha = Convert.ToHexString(hash.GetHashAndReset()).ToLowerInvariant();
                 if (localSha != expectedSha) { Logger.Warn($"Updater: SHA-256 mismatch (got {localSha}, want {expectedSha})"); progress?.Invoke("Ошибка: файл повреждён при скачивании — попробуйте ещё раз"); return false; }
             }
+            // Checked again and held open until started, so the file cannot be swapped after the check.
+            using var verified = AutoUpdate.OpenVerified(path, expectedSha);
+            if (verified is null) { Logger.Warn("Updater: установщик изменился после проверки"); progress?.Invoke("Ошибка: файл повреждён при скачивании — попробуйте ещё раз"); return false; }
             progress?.Invoke("Запуск установки…");
             Logger.Info("Updater: installing " + rel.version);
             Process.Start(new ProcessStartInfo { FileName = path, Arguments = "/VERYSILENT /SUPPRESSMSGBOXES /NORESTART /LAUNCH=1", UseShellExecute = true });
