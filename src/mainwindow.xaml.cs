@@ -72,7 +72,7 @@ namespace ZenneTro
         }
 
         // ---------- WebView2 ----------
-        private async void InitWebView()
+        private async void InitWebView(string? resumeUrl = null)
         {
             try
             {
@@ -129,7 +129,9 @@ namespace ZenneTro
                 // Once set, later failures in InitWebView lead to recovery instead of the
                 // runtime-missing message.
                 _startupDone = true;
-                _ = StartAsync();
+                // A rebuilt control goes back to its page; the start runs once.
+                if (resumeUrl != null) webView.CoreWebView2.Navigate(resumeUrl);
+                else _ = StartAsync();
             }
             catch (Exception ex)
             {
@@ -464,6 +466,7 @@ namespace ZenneTro
         private void RecreateWebView()
         {
             Logger.Info("Recreating WebView2");
+            var resumeUrl = GetCurrentAppUrlOrDefault();
             _webViewReady = false;
             // Page-driven fullscreen ends with the old control. Fullscreen from F11 is kept.
             if (_fsByPage)
@@ -486,7 +489,7 @@ namespace ZenneTro
 
             // The new control has no CoreWebView2 until InitWebView finishes, so _webViewReady
             // stays false until then.
-            InitWebView();
+            InitWebView(resumeUrl);
         }
 
         private static CoreWebView2EnvironmentOptions MakeEnvOptions() => new()
