@@ -76,10 +76,7 @@ namespace ZenneTro
         {
             try
             {
-                var userDataDir = Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-                    "ZenneTro");
-                var env = await CreateWebView2EnvironmentWithFallback(userDataDir);
+                var env = await CreateWebView2EnvironmentWithFallback(UserDataDir());
                 await webView.EnsureCoreWebView2Async(env);
 
                 var s = webView.CoreWebView2.Settings;
@@ -87,7 +84,7 @@ namespace ZenneTro
                 s.AreDefaultContextMenusEnabled = false;
                 s.IsZoomControlEnabled = true;
                 s.IsWebMessageEnabled = true;
-                s.AreDevToolsEnabled = false;
+                s.AreDevToolsEnabled = DevToolsEnabled;
                 s.IsGeneralAutofillEnabled = false;
                 s.IsPasswordAutosaveEnabled = false;
                 var ver = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
@@ -111,8 +108,8 @@ namespace ZenneTro
                 {
                     // These filters name only these two hosts. Requests to the www and subdomain
                     // hosts in AllowedHosts raise no WebResourceRequested.
-                    webView.CoreWebView2.AddWebResourceRequestedFilter("https://cabinet.example/*", ctx);
-                    webView.CoreWebView2.AddWebResourceRequestedFilter("https://legacy.example/*", ctx);
+                    webView.CoreWebView2.AddWebResourceRequestedFilter(AppUrl + "/*", ctx);
+                    webView.CoreWebView2.AddWebResourceRequestedFilter(OldUrl + "/*", ctx);
                 }
 
                 webView.CoreWebView2.NewWindowRequested += OnNewWindowRequested;
@@ -777,9 +774,7 @@ namespace ZenneTro
         }
 
         // ---------- Window bounds persistence ----------
-        private static string BoundsFile => Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-            "ZenneTro", "window.cfg");
+        private static string BoundsFile => Path.Combine(UserDataDir(), "window.cfg");
 
         private void RestoreWindowBounds()
         {
