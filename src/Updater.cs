@@ -240,9 +240,9 @@ public static class Updater
         var attempts = staged is not null && staged.Version == rel.version ? staged.Attempts : 0;
         // An earlier download is reused only if version and sha256 match and the file still
         // verifies.
-        FileStream? ok = staged is not null && staged.Version == rel.version && staged.Sha256 == sha
+        FileStream? verified = staged is not null && staged.Version == rel.version && staged.Sha256 == sha
             ? AutoUpdate.OpenVerified(store.ExePath, sha) : null;
-        if (ok is null)
+        if (verified is null)
         {
             store.Clear();
             Directory.CreateDirectory(store.Dir);
@@ -252,11 +252,11 @@ public static class Updater
             if (!await Download(rel, store.PartPath)) { store.Clear(); return; }
             try { File.Move(store.PartPath, store.ExePath, overwrite: true); }
             catch (Exception e) { Logger.Warn("Updater stage: " + e.Message); store.Clear(); return; }
-            ok = AutoUpdate.OpenVerified(store.ExePath, sha);
-            if (ok is null) { store.Clear(); return; }
+            verified = AutoUpdate.OpenVerified(store.ExePath, sha);
+            if (verified is null) { store.Clear(); return; }
         }
         store.Save(new AutoUpdate.Staged(rel.version, sha, attempts));
-        SetReady(new ReadyRel(rel.version, sha, ok, Now()));
+        SetReady(new ReadyRel(rel.version, sha, verified, Now()));
         Logger.Info("Updater: " + rel.version + " скачана и сверена — поставится при выходе или при следующем запуске");
     }
 
@@ -316,8 +316,8 @@ public static class Updater
             if (act == AutoUpdate.StartAct.Discard) { store.Clear(); return false; }
             if (act != AutoUpdate.StartAct.Install) return false;   // сервер не подтвердил
             // The reopened stream becomes the lock if the launch is not confirmed.
-            var ok = AutoUpdate.OpenVerified(store.ExePath, staged.Sha256);
-            if (ok is null) { store.Clear(); return false; }         // файл пропал или не совпадает
+            var verified = AutoUpdate.OpenVerified(store.ExePath, staged.Sha256);
+            if (verified is null) { store.Clear(); return false; }         // файл пропал или не совпадает
             // The attempt is counted before launching, so it stays counted even if the process
             // dies during install.
             store.Save(staged with { Attempts = staged.Attempts + 1 });
@@ -326,7 +326,7 @@ public static class Updater
             // Both false and null (still pending after LaunchWaitMs) fall through and keep the
             // release ready.
             if (await LaunchAsync(store.ExePath, relaunch: true) == true) return true;
-            SetReady(new ReadyRel(staged.Version, staged.Sha256, ok, Now())); // запуск не подтверждён — остаётся готовым
+            SetReady(new ReadyRel(staged.Version, staged.Sha256, verified, Now())); // запуск не подтверждён — остаётся готовым
             return false;
         }
         catch (Exception e) { Logger.Warn("Updater start: " + e.Message); return false; }
@@ -394,7 +394,7 @@ public static class Updater
         var btn = new Button { Content = "ОБНОВИТЬ СЕЙЧАС", Padding = new Thickness(18, 8, 18, 8), Margin = new Thickness(0, 0, 10, 0), IsDefault = true };
         var quit = new Button { Content = "Выйти", Padding = new Thickness(18, 8, 18, 8) };
         var panel = new StackPanel { Margin = new Thickness(24) };
-        panel.Children.Add(new TextBlock { Text = $"Нужно обновить приложение", FontSize = 18, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 10) });
+        panel.Children.Add(new TextBlock { Text = "Нужно обновить приложение", FontSize = 18, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 10) });
         panel.Children.Add(new TextBlock { TextWrapping = TextWrapping.Wrap, Text = $"Версия {CurrentVersion()} больше не поддерживается. Новая — {rel.version}." + Notes(rel) + "\n\nБез обновления приложение не работает. Обновление займёт минуту, Windows спросит права администратора." });
         var actions = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 18, 0, 0), HorizontalAlignment = System.Windows.HorizontalAlignment.Left };
         actions.Children.Add(btn); actions.Children.Add(quit);
