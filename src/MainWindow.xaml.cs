@@ -631,8 +631,7 @@ namespace ZenneTro
 
         private void OnNetworkAvailabilityChanged(object? sender, NetworkAvailabilityEventArgs e)
         {
-            bool available = e.IsAvailable;
-            try { Dispatcher.InvokeAsync(() => _net.OnAvailabilityChanged(available)); } catch { }
+            try { Dispatcher.InvokeAsync(() => _net.OnAvailabilityChanged(e.IsAvailable)); } catch { }
         }
 
         private string GetCurrentAppUrlOrDefault()
